@@ -1,0 +1,24 @@
+using System.Windows.Forms;
+
+namespace GalbeTix
+{
+    public class MrDatePicker : DateTimePicker
+    {
+        private const int WM_ERASEBKGND = 0x0014;
+
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == WM_ERASEBKGND)
+            {
+                System.Drawing.Graphics g = System.Drawing.Graphics.FromHdc(m.WParam);
+                g.FillRectangle(new System.Drawing.SolidBrush(this.BackColor), this.ClientRectangle);
+                g.Dispose();
+            }
+            else
+            {
+                base.WndProc(ref m);
+            }
+
+        }
+    }
+}

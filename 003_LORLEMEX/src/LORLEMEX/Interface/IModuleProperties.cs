@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace AppManager.Interface
+{
+    public interface IModuleProperties
+    {        
+        bool IsReadOnly { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace AppManager.Interface
+{
+    public interface INotificationListener
+    {
+        void Notify(String busName, Object data);
+    }
+}
