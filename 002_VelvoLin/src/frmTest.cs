@@ -238,7 +238,7 @@ namespace GalbeTix
         private Button btnSetRoleState;
         private ComboBox comboBox10;
         private Button btnGetRoleState;
-        private System.Windows.Forms.MaskTextBox txtTCPIP;
+        private System.Windows.Forms.MaskedTextBox txtTCPIP;
         private TextBox textBox57;
         private Button button25;
         private Label label9;

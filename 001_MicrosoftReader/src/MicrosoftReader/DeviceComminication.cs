@@ -37,6 +37,7 @@ namespace AppManager.AddIns
             byte[] STX = new byte[] { 2 };
             byte[] ETX = new byte[] { 3 };
             m_dataProtocol = new Win32DataProtocol(STX, ETX);
+            m_dataProtocol.UseSendData = false;
 
             m_Buffer = new System.Collections.ArrayList();
             m_Checktimeout = new AutoResetEvent(false);

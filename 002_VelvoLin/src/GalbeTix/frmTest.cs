@@ -680,9 +680,9 @@ namespace GalbeTix
             try
             {
                 if (radioButton21.Checked)
-                    loginType = LoginType.Authorised;
+                    loginType = LoginType.KEY_A;
                 else
-                    loginType = LoginType.Unauthorised;
+                    loginType = LoginType.KEY_B;
             }
             catch (Exception ex)
             {

@@ -149,7 +149,7 @@ namespace System.Net.Sockets
 
 			ArrayList m_list = new ArrayList();
 			m_list.AddRange( data );
-			byte[] m_data = Deserialize( m_list );
+			byte[] m_data = CheckData( m_list );
 			m_list.Clear();
 			m_list = null;
 			return m_data;

@@ -7,7 +7,7 @@ namespace AppManager.Interface
     /// </summary>
     public interface IPlugin
     {       
-        void InitializePlugin(IPluginInstance pluginInstance);
+        void InitializePlugin(IHost pluginInstance);
         void DisposePlugin();
         bool IsLoadStartup {get;}
 

@@ -10,7 +10,7 @@ namespace AppManager.Interface
         bool WriteCardValue(double value);
         bool WriteCardValueText(string value);
         bool WriteCardValueText(byte[] value);
-        ReaderLog GetReaderLog();
+        LogData GetReaderLog();
         bool SetReaderLog();
         bool CheckReader();
         string ReadCardValueText();
