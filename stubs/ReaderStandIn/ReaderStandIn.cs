@@ -294,7 +294,7 @@ namespace ReaderStandIn
             byte[] trailer = m_blocks[sector * 4 + 3];
             string cardKey = BitConverter.ToString(trailer, args[0][0] == 'A' ? 0 : 10, 6).Replace("-", "");
             if (!String.Equals(args[0].Substring(1), cardKey, StringComparison.OrdinalIgnoreCase))
-                return Refused(reader, what, "login with key " + args[0] + " failed");
+                return Refused(reader, what, "login with key " + args[0][0] + " " + args[0].Substring(1) + " failed");
             if (!write)
                 return Done(reader, what, "read", BitConverter.ToString(m_blocks[sector * 4 + block]).Replace("-", ""));
             byte[] data = FromHex(args[3]);

@@ -248,6 +248,7 @@ namespace System.Net.Sockets
 				socket.Shutdown( SocketShutdown.Both );
 			}
 			catch( SocketException ){}
+			catch( ObjectDisposedException ){}
 			Dropped( socket );
 			return true;
 		}

@@ -433,10 +433,10 @@ namespace System.Net.UpdateManager
 			this.IsGetFileCommandActive = true;
 			mLastTime = DateTime.Now;
 			mFileInfo = null;
+			mResetEvent.Reset();
 			mClientSocket.Send( ((char)CommandList.GetFile).ToString() + RemoteFileName + ";0");
 			while( mLastTime.AddSeconds( 30 ) > DateTime.Now )
 			{
-				mResetEvent.Reset();
 				if( mResetEvent.WaitOne( 5000 , false) )
 					break;
 			}
