@@ -938,7 +938,10 @@ namespace AppManager.AddIns
         public bool WriteSectorKey(LoginType type, string OldKey, string NewKeyA, string NewKeyB, byte sector, short timeout)
         {
             if (NewKeyA.Length != 12 || NewKeyB.Length != 12)
-                return Refuse(3003, "A key has 12 hex digits") != null;
+            {
+                Refuse(3003, "A key has 12 hex digits");
+                return false;
+            }
             return WriteData(type, OldKey, NewKeyA + "FF078069" + NewKeyB, sector, 3, timeout);
         }
 
@@ -1088,7 +1091,10 @@ namespace AppManager.AddIns
         {
             int number = BitConverter.ToInt32(data, 0);
             if (number != ~BitConverter.ToInt32(data, 4) || number != BitConverter.ToInt32(data, 8))
-                return Refuse(3004, "The block is not a value block") != null;
+            {
+                Refuse(3004, "The block is not a value block");
+                return false;
+            }
             value = number;
             return true;
         }
