@@ -57,5 +57,30 @@ namespace Tests
             Assert.Equal(Win32SocketState.Disconnected, client.State);
             listener.Stop();
         }
+
+        [Fact]
+        public void Socket_DisconnectedWhileConnectingAgain_StaysDisconnected()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Win32Socket client = new Win32Socket(SocketType.Stream, SocketOptionLevel.Tcp);
+            client.TryAgainConnection = true;
+            Assert.True(client.Connect((IPEndPoint)listener.LocalEndpoint));
+            ManualResetEvent reconnecting = new ManualResetEvent(false);
+            // the reconnect thread raises Connecting just before its attempt: the caller disconnects right then
+            client.StateChanged += (sender, state) =>
+            {
+                if (state == Win32SocketState.Connecting)
+                {
+                    client.Disconnect();
+                    reconnecting.Set();
+                }
+            };
+            listener.AcceptSocket().Close();
+            Assert.True(reconnecting.WaitOne(3000));
+            Thread.Sleep(1000);
+            Assert.Equal(Win32SocketState.Disconnected, client.State);
+            listener.Stop();
+        }
     }
 }

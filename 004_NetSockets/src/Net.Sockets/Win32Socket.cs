@@ -143,8 +143,16 @@ namespace System.Net.Sockets
 			}
 			lock( m_buffer )
 				m_buffer.Clear();
-			m_socket = socket;
-			SetState( Win32SocketState.Connected );
+			lock( this )
+			{
+				if( m_closed )
+				{
+					socket.Close();
+					return false;
+				}
+				m_socket = socket;
+				SetState( Win32SocketState.Connected );
+			}
 			StartReceive( socket );
 			if( Connected != null )
 				Connected( this );
@@ -236,8 +244,12 @@ namespace System.Net.Sockets
 		/// </summary>
 		public bool Disconnect()
 		{
-			m_closed = true;
-			Socket socket = m_socket;
+			Socket socket;
+			lock( this )
+			{
+				m_closed = true;
+				socket = m_socket;
+			}
 			if( socket == null || m_state != Win32SocketState.Connected )
 			{
 				SetState( Win32SocketState.Disconnected );

@@ -184,7 +184,6 @@ namespace System.Net.UpdateManager
 			int a = -1;
 			int b = -1;
 			long FileLenght = -1;
-			IntPtr m_FileLenght = IntPtr.Zero;
 			string FileName = "";
 			string FileDirectory = "";
 			string[] m = null;
@@ -256,8 +255,7 @@ namespace System.Net.UpdateManager
 				case CommandList.CreateFile :
 					//get file Lenght
 					mLastTime = DateTime.Now;
-					m_FileLenght = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement( m_data , 1 );
-					FileLenght = Marshal.ReadInt64( m_FileLenght );
+					FileLenght = BitConverter.ToInt64( m_data , 1 );
 					
 					//start file name
 					a = Array.IndexOf( m_data , (byte)';' , 10 );
@@ -271,12 +269,16 @@ namespace System.Net.UpdateManager
 																
 					FileDirectory = System.Text.Encoding.GetEncoding("iso-8859-9").GetString( m_data , a + 1 , b - a - 1 );
 
-					dirInfo = Directory.CreateDirectory( this.mFileDirectory + FileDirectory );
+					dirInfo = CreateDirectory( FileDirectory );
+					if( dirInfo == null )
+						goto case CommandList.FileError;
 					if( System.IO.File.Exists(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) ) )
 					{
 						System.IO.File.Delete(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) );
 					}
 
+					if( flstr != null )
+						flstr.Close();
 					flstr = System.IO.File.Open( dirInfo.FullName + "\\" +  Path.GetFileName(FileName) ,FileMode.CreateNew,FileAccess.ReadWrite );
 
 					mClientSocket.Send( ((char)(CommandList.FileCreated)).ToString() + FileName + ";0");
@@ -288,8 +290,7 @@ namespace System.Net.UpdateManager
 					
 					mLastTime = DateTime.Now;
 					//get file Lenght
-					m_FileLenght = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement( m_data , 1 );
-					FileLenght = Marshal.ReadInt64( m_FileLenght );
+					FileLenght = BitConverter.ToInt64( m_data , 1 );
 									
 					//start file name
 					a = Array.IndexOf( m_data , (byte)';' , 10 );
@@ -311,7 +312,9 @@ namespace System.Net.UpdateManager
 
 					
 					//프로그레스바
-					dirInfo = Directory.CreateDirectory( this.mFileDirectory + FileDirectory );
+					dirInfo = CreateDirectory( FileDirectory );
+					if( dirInfo == null )
+						goto case CommandList.FileError;
 					if( System.IO.File.Exists(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) ) )
 					{
 						this.mFileInfo = new FileInfo(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) );
@@ -332,8 +335,7 @@ namespace System.Net.UpdateManager
 					mLastTime = DateTime.Now;
 
 					//get file Lenght
-					m_FileLenght = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement( m_data , 1 );
-					FileLenght = Marshal.ReadInt64( m_FileLenght );
+					FileLenght = BitConverter.ToInt64( m_data , 1 );
 								
 					//start file name
 					a = Array.IndexOf( m_data , (byte)';' , 10 );
@@ -347,7 +349,9 @@ namespace System.Net.UpdateManager
 				
 					FileDirectory = System.Text.Encoding.GetEncoding("iso-8859-9").GetString( m_data , a + 1 , b - a - 1 );
 					
-					dirInfo = Directory.CreateDirectory( this.mFileDirectory + FileDirectory );
+					dirInfo = CreateDirectory( FileDirectory );
+					if( dirInfo == null )
+						goto case CommandList.FileError;
 					if( System.IO.File.Exists(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) ) )
 					{
 						mFileInfo = new FileInfo(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) );
@@ -364,6 +368,8 @@ namespace System.Net.UpdateManager
 				#region file Error
 
 				case CommandList.FileError:
+					if( flstr != null )
+						flstr.Close();
 					mFileInfo = null;
 					mResetEvent.Set();
 					break;
@@ -377,6 +383,18 @@ namespace System.Net.UpdateManager
 		}
 
 	
+		/// <summary>
+		/// Creates the destination directory of a file under the download folder; null when the directory would lie outside it
+		/// </summary>
+		private DirectoryInfo CreateDirectory( string FileDirectory )
+		{
+			string root = Path.GetFullPath( this.mFileDirectory );
+			string path = Path.GetFullPath( root + FileDirectory );
+			if( path != root && !path.StartsWith( root + Path.DirectorySeparatorChar ) )
+				return null;
+			return Directory.CreateDirectory( path );
+		}
+
 		private void mClientSocket_OnDisconnected(IWin32Socket socket)
 		{
 			mResetEvent.Set();
@@ -505,12 +523,13 @@ namespace System.Net.UpdateManager
 		{
 			try
 			{
+				mClientSocket.Dispose();
+				if( flstr != null )
+					flstr.Close();
 				if( Directory.Exists(mFileDirectory) )
 				{
 					Directory.Delete(this.mFileDirectory , true );
 				}
-					
-				mClientSocket.Dispose();
 			}
 			catch{}
 		}
