@@ -123,8 +123,7 @@ namespace Tests
             Assert.False(relay);
             Assert.False(Reader.SetDeviceId(4, Timeout));
             Assert.True(Reader.SetDeviceId(7, Timeout));
-            Assert.False(Reader.CheckDevice(300));
-            Reader.DeviceId = 7;
+            Assert.Equal(7, Reader.DeviceId);
             Assert.True(Reader.CheckDevice(Timeout));
         }
 

@@ -165,11 +165,14 @@ namespace AppManager.AddIns
         }
 
         /// <summary>
-        /// Gives the reader a new id on the bus
+        /// Gives the reader a new id on the bus; the commands that follow go to the new id
         /// </summary>
         public bool SetDeviceId(byte deviceId, short timeout)
         {
-            return Run("I" + deviceId, timeout);
+            if (!Run("I" + deviceId, timeout))
+                return false;
+            m_deviceId = deviceId;
+            return true;
         }
 
         /// <summary>

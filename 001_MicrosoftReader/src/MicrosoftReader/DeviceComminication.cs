@@ -70,7 +70,7 @@ namespace AppManager.AddIns
                     }
                     catch { }
                 }
-                m_serialport.PortName = ComPort;
+                m_serialport.PortName = ComPort.Trim();
                 m_serialport.BaudRate = Baudrate;
                 m_serialport.Open();
                 m_reader.m_isConnected = true;
@@ -182,9 +182,12 @@ namespace AppManager.AddIns
             int length = m_serialport.BytesToRead;
             byte[] m_data = new byte[length];
             m_serialport.Read(m_data, 0, m_data.Length);
-            m_Buffer.AddRange(m_data);
-            m_LastData = m_dataProtocol.CheckData(m_Buffer);
-            if (m_LastData != null) m_Checktimeout.Set();
+            lock (m_Buffer)
+            {
+                m_Buffer.AddRange(m_data);
+                m_LastData = m_dataProtocol.CheckData(m_Buffer);
+                if (m_LastData != null) m_Checktimeout.Set();
+            }
         }
 
         /// <summary>
@@ -193,8 +196,11 @@ namespace AppManager.AddIns
         /// <param name="m_data"></param>
         private void m_socket_OnReceive(IWin32Socket sender, byte[] m_data)
         {
-            m_LastData = m_data;
-            m_Checktimeout.Set();
+            lock (m_Buffer)
+            {
+                m_LastData = m_data;
+                m_Checktimeout.Set();
+            }
         }
 
         /// <summary>
@@ -205,10 +211,13 @@ namespace AppManager.AddIns
         /// <returns></returns>
         public byte[] Send(byte[] data, int timeout)
         {
-            m_Buffer.Clear();
-            m_LastData = null;
-            m_lastError = null;
-            m_Checktimeout.Reset();
+            lock (m_Buffer)
+            {
+                m_Buffer.Clear();
+                m_LastData = null;
+                m_lastError = null;
+                m_Checktimeout.Reset();
+            }
 
             byte[] msg = null;
 
@@ -269,10 +278,13 @@ namespace AppManager.AddIns
         /// <param name="data"></param>
         public void Send(byte[] data)
         {
-            m_Buffer.Clear();
-            m_LastData = null;
-            m_lastError = null;
-            m_Checktimeout.Reset();
+            lock (m_Buffer)
+            {
+                m_Buffer.Clear();
+                m_LastData = null;
+                m_lastError = null;
+                m_Checktimeout.Reset();
+            }
 
             byte[] msg = null;
 
