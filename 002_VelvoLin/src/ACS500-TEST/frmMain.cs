@@ -49,49 +49,59 @@ namespace GalbeTix
         {
             if (acs500 != null)
                 return;
-            acs500 = new AppManager.AddIns.ACS500();
-            acs500.OnConnect += new AppManager.AddIns.ConnectionStateHandler(acs500_OnConnect);
-            acs500.OnDisconnect += new AppManager.AddIns.ConnectionStateHandler(acs500_OnDisconnect);
-            acs500.OnLogReceive += new AppManager.AddIns.LogReceiveHandler(acs500_OnLogReceive);
-            if (cboCommunication.SelectedIndex == 0)
+            try
             {
-                if (acs500.Connect("COM" + txtComPort.Text, Convert.ToInt32(comboBox2.Text)))
+                acs500 = new AppManager.AddIns.ACS500();
+                acs500.OnConnect += new AppManager.AddIns.ConnectionStateHandler(acs500_OnConnect);
+                acs500.OnDisconnect += new AppManager.AddIns.ConnectionStateHandler(acs500_OnDisconnect);
+                acs500.OnLogReceive += new AppManager.AddIns.LogReceiveHandler(acs500_OnLogReceive);
+                if (cboCommunication.SelectedIndex == 0)
                 {
+                    if (acs500.Connect("COM" + txtComPort.Text, Convert.ToInt32(comboBox2.Text)))
+                    {
 
-                    acs500.OnErrorMessage += new AppManager.AddIns.ErrorMessageHandler(acs500_OnErrorMessage);
-                    listBox1.Items.Insert(0,"COM" + txtComPort.Text + " is Opened "+DateTime.Now.ToString());
-                    btnOpenPort.Enabled = false;
-                    btnClosePort.Enabled = true;
-                    acs500.DeviceId = Convert.ToByte(textBox3.Text);
+                        acs500.OnErrorMessage += new AppManager.AddIns.ErrorMessageHandler(acs500_OnErrorMessage);
+                        listBox1.Items.Insert(0,"COM" + txtComPort.Text + " is Opened "+DateTime.Now.ToString());
+                        btnOpenPort.Enabled = false;
+                        btnClosePort.Enabled = true;
+                        acs500.DeviceId = Convert.ToByte(textBox3.Text);
+                    }
+                    else
+                    {
+                        listBox1.Items.Insert(0,"COM" + txtComPort.Text + " isn't Opened " + DateTime.Now.ToString());
+                        acs500 = null;
+                    }
                 }
                 else
                 {
-                    listBox1.Items.Insert(0,"COM" + txtComPort.Text + " isn't Opened " + DateTime.Now.ToString());
-                    acs500 = null;
-                }
-            }
-            else
-            {
-                if (acs500.Connect(System.Net.IPAddress.Parse(txtTCPIP.Text.Replace(" ", "")), Convert.ToInt32(txtTCPIPPort.Value)))
-                {
-                    acs500.OnErrorMessage += new AppManager.AddIns.ErrorMessageHandler(acs500_OnErrorMessage);
-                    listBox1.Items.Insert(0,txtTCPIP.Text + " is Connected  " + DateTime.Now.ToString());
-                    btnOpenPort.Enabled = false;
-                    btnClosePort.Enabled = true;
-                    acs500.DeviceId = Convert.ToByte(textBox3.Text);
-                }
-                else
-                {
-                    listBox1.Items.Insert(0,txtTCPIP.Text + " is not Connected  " + DateTime.Now.ToString());
-                    acs500 = null;
-                }
+                    if (acs500.Connect(System.Net.IPAddress.Parse(txtTCPIP.Text.Replace(" ", "")), Convert.ToInt32(txtTCPIPPort.Value)))
+                    {
+                        acs500.OnErrorMessage += new AppManager.AddIns.ErrorMessageHandler(acs500_OnErrorMessage);
+                        listBox1.Items.Insert(0,txtTCPIP.Text + " is Connected  " + DateTime.Now.ToString());
+                        btnOpenPort.Enabled = false;
+                        btnClosePort.Enabled = true;
+                        acs500.DeviceId = Convert.ToByte(textBox3.Text);
+                    }
+                    else
+                    {
+                        listBox1.Items.Insert(0,txtTCPIP.Text + " is not Connected  " + DateTime.Now.ToString());
+                        acs500 = null;
+                    }
 
+                }
+                if (acs500 != null)
+                {
+                    acs500.WriteReadCrypto =new AppManager.AddIns.Crypto.SimpleCrypto() ;
+                }
             }
-            if (acs500 != null)
+            catch (Exception ex)
             {
-                acs500.WriteReadCrypto =new AppManager.AddIns.Crypto.SimpleCrypto() ;
+                acs500.Dispose();
+                acs500 = null;
+                btnOpenPort.Enabled = true;
+                btnClosePort.Enabled = false;
+                toolStripLastError.Text = ex.Message;
             }
-
         }
 
         bool acs500_OnLogReceive(AppManager.AddIns.IDevice device, byte deviceId, byte[] data, ref bool Remove)
@@ -556,96 +566,106 @@ namespace GalbeTix
 
         private void DoTask(object o)
         {
-            if (IsRunning) return;
-            IsRunning = true;
-            bool doAgain = true;
-            while (IsRunning)
+            lock (this)
             {
-                doAgain = false;
-                if (btnLoopCheck.Tag != null)
+                if (IsRunning) return;
+                IsRunning = true;
+            }
+            bool doAgain = true;
+            try
+            {
+                while (IsRunning)
                 {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnCheck_Click), null, null);
-                }
-                else
-                {
-                    btnLoopCheck.BackColor = SystemColors.Control;
-                }
-                if (btnLoopSelectCard.Tag != null)
-                {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnSelecCard_Click), null, null);
-                }
-                else
-                {
-                    btnLoopSelectCard.BackColor = SystemColors.Control;
-                }
-                if (btnLoopRole.Tag != null)
-                {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnRole_Click), null, null);
-                }
-                else
-                {
-                    btnLoopRole.BackColor = SystemColors.Control;
-                }
-                if (btnLoopError.Tag != null)
-                {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnError_Click), null, null);
-                }
-                else
-                {
-                    btnLoopError.BackColor = SystemColors.Control;
-                }
-                if (button6.Tag != null)
-                {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnBlackListAdd_Click), null, null);
-                }
-                else
-                {
-                    button6.BackColor = SystemColors.Control;
-                }
-                if (btnWhiteListAddLoop.Tag != null)
-                {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnWhiteListAdd_Click), null, null);
-                }
-                else
-                {
-                    btnWhiteListAddLoop.BackColor = SystemColors.Control;
-                }
-                if (btnLostListAddLoop.Tag != null)
-                {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnLostListAdd_Click), null, null);
-                }
-                else
-                {
-                    btnLostListAddLoop.BackColor = SystemColors.Control;
-                }
-                if (btnVisitorListAddLoop.Tag != null)
-                {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnVisitorListAdd_Click), null, null);
-                }
-                else
-                {
-                    btnVisitorListAddLoop.BackColor = SystemColors.Control;
-                }
-                if (btnCancelListAddLoop.Tag != null)
-                {
-                    doAgain = true;
-                    Invoke(new EventHandler(btnCancelListAdd_Click), null, null);
-                }
-                else
-                {
-                    btnCancelListAddLoop.BackColor = SystemColors.Control;
-                }
+                    doAgain = false;
+                    if (btnLoopCheck.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnCheck_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLoopCheck.BackColor = SystemColors.Control;
+                    }
+                    if (btnLoopSelectCard.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnSelecCard_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLoopSelectCard.BackColor = SystemColors.Control;
+                    }
+                    if (btnLoopRole.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnRole_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLoopRole.BackColor = SystemColors.Control;
+                    }
+                    if (btnLoopError.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnError_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLoopError.BackColor = SystemColors.Control;
+                    }
+                    if (button6.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnBlackListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        button6.BackColor = SystemColors.Control;
+                    }
+                    if (btnWhiteListAddLoop.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnWhiteListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        btnWhiteListAddLoop.BackColor = SystemColors.Control;
+                    }
+                    if (btnLostListAddLoop.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnLostListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLostListAddLoop.BackColor = SystemColors.Control;
+                    }
+                    if (btnVisitorListAddLoop.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnVisitorListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        btnVisitorListAddLoop.BackColor = SystemColors.Control;
+                    }
+                    if (btnCancelListAddLoop.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnCancelListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        btnCancelListAddLoop.BackColor = SystemColors.Control;
+                    }
 
-                if (!doAgain)
-                    break;
+                    if (!doAgain)
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                toolStripLastError.Text = ex.GetBaseException().Message;
             }
             IsRunning = false;
 
@@ -657,7 +677,9 @@ namespace GalbeTix
             dlogBitmap.Filter = "Bitmap|*.bmp";
             if (dlogBitmap.ShowDialog() == DialogResult.OK)
             {
+                Image old = pictureBox1.Image;
                 pictureBox1.Image = Image.FromFile(dlogBitmap.FileName);
+                if (old != null) old.Dispose();
             }
 
 

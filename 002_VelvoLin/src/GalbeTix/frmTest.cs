@@ -495,23 +495,25 @@ namespace GalbeTix
 
         private void button9_Click(object sender, EventArgs e)
         {
-            string[] dirs = Directory.GetFiles(textBox42.Text);
-            bool res = true;
+            bool res = Directory.Exists(textBox42.Text);
+            string[] dirs = res ? Directory.GetFiles(textBox42.Text) : new string[0];
             foreach (string fl in dirs)
             {
                 try
                 {
-                    Image tmg = Image.FromFile(fl);
-                    while (true)
+                    using (Image tmg = Image.FromFile(fl))
                     {
-                        if (!acs500.SetLogo(tmg as Bitmap, Convert.ToByte(Path.GetFileNameWithoutExtension(fl)), Convert.ToInt16(txtTimeOut.Text)))
+                        while (true)
                         {
-                            if (MessageBox.Show(fl + " Eklenemedi. Tekrar Denemek istermisiniz?", "ERROR", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                                continue;
-                            else
-                                res = false;
+                            if (!acs500.SetLogo(tmg as Bitmap, Convert.ToByte(Path.GetFileNameWithoutExtension(fl)), Convert.ToInt16(txtTimeOut.Text)))
+                            {
+                                if (MessageBox.Show(fl + " Eklenemedi. Tekrar Denemek istermisiniz?", "ERROR", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                                    continue;
+                                else
+                                    res = false;
+                            }
+                            break;
                         }
-                        break;
                     }
                     res &= res;
                 }
@@ -519,7 +521,7 @@ namespace GalbeTix
                 {
                     res = false;
                     MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK);
-                    return;
+                    continue;
                 }
             }
             if (res)
@@ -936,21 +938,25 @@ namespace GalbeTix
         {
             try
             {
-                byte start = Convert.ToByte(txtStartReaderId.Text);
-                byte end = Convert.ToByte(txtEndReaderId.Text);
+                int start = Convert.ToByte(txtStartReaderId.Text);
+                int end = Convert.ToByte(txtEndReaderId.Text);
+                short timeout = Convert.ToInt16(txtTimeOut.Text);
 
                 listBox1.Items.Add("Searching Reader");
-                for (; start < end; start++)
+                for (; start <= end; start++)
                 {
-                    acs500.DeviceId = start;
-                    if (acs500.CheckDevice(Convert.ToInt16(txtTimeOut.Text)))
+                    acs500.DeviceId = (byte)start;
+                    if (acs500.CheckDevice(timeout))
                         listBox1.Items.Add("ReaderId=" + start.ToString());
                     Application.DoEvents();
                 }
                 listBox1.Items.Add("Finished Search");
                 acs500.DeviceId = Convert.ToByte(textBox3.Text);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
     }
 }

@@ -11,7 +11,8 @@ namespace GalbeTix
             if (m.Msg == WM_ERASEBKGND)
             {
                 System.Drawing.Graphics g = System.Drawing.Graphics.FromHdc(m.WParam);
-                g.FillRectangle(new System.Drawing.SolidBrush(this.BackColor), this.ClientRectangle);
+                using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(this.BackColor))
+                    g.FillRectangle(brush, this.ClientRectangle);
                 g.Dispose();
             }
             else
