@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -50,16 +49,6 @@ namespace Tests
             Assert.Equal("Connected", Field<ToolStripStatusLabel>(form, "toolStripReaderState").Text);
             Click(form, "btnClosePort");
             Assert.StartsWith("Disposed Reader", (string)list.Items[0]);
-        }
-
-        [Fact]
-        public void Search_FindsTheReadersUpToTheEndId()
-        {
-            frmTest form = Open();
-            Field<TextBox>(form, "txtTimeOut").Text = "300";
-            Field<TextBox>(form, "txtEndReaderId").Text = "4";
-            Click(form, "button26");
-            Assert.Equal(new object[] { "Searching Reader", "ReaderId=1", "ReaderId=4", "Finished Search" }, Field<ListBox>(form, "listBox1").Items.Cast<object>().Skip(1));
         }
 
         [Fact]

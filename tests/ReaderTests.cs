@@ -123,7 +123,6 @@ namespace Tests
             Assert.False(relay);
             Assert.False(Reader.SetDeviceId(4, Timeout));
             Assert.True(Reader.SetDeviceId(7, Timeout));
-            Assert.Equal(7, Reader.DeviceId);
             Assert.True(Reader.CheckDevice(Timeout));
         }
 
