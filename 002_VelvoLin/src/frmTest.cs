@@ -1,269 +1,923 @@
-using System.ComponentModel;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Text;
 using System.Windows.Forms;
-using AppManager.AddIns;
-using System.IO.Ports;
-
+using System.Net;
 
 namespace GalbeTix
 {
     public partial class frmTest : Form
     {
-        private IContainer components;
-        private GroupBox groupBox1;
-        private Panel pnlTCP;
-        private NumericUpDown txtTCPIPPort;
-        private Label lblTCPIPPort;
-        private Label label12;
-        private Panel pnlCom;
-        private ComboBox comboBox2;
-        private Label label1;
-        private Label label2;
-        private ComboBox cboCommunication;
-        private Label label11;
-        private Label label3;
-        private TextBox txtTimeOut;
-        private Label label10;
-        private TextBox textBox3;
-        private TextBox txtComPort;
-        private GroupBox groupBox2;
-        private Button btnLoopRole;
-        private Button btnRole;
-        private Button btnLoopSelectCard;
-        private Button btnSelecCard;
-        private Button btnLoopCheck;
-        private Button btnCheck;
-        private Button btnClosePort;
-        private Button btnOpenPort;
-        private TabControl tabControl1;
-        private TabPage tabPage1;
-        private Button button12;
-        private ListBox listBox1;
-        private TabPage tabPage2;
-        private Button btnClearLogs;
-        private Button btnClearWhiteList;
-        private Button btnLoopError;
-        private Button btnError;
-        private Button btnClearCardList;
-        private TextBox textBox2;
-        private TextBox textBox1;
-        private Button btnRemoveCardNumber;
-        private Button btnSetCardNumber;
-        private ComboBox comboBox8;
-        private Button btnAntipassback;
-        private ComboBox comboBox6;
-        private Button btnSetKeypad;
-        private ComboBox comboBox5;
-        private Button btnSetMainReader;
-        private ComboBox comboBox4;
-        private Button btnSetWorkType;
-        private ComboBox comboBox3;
-        private Button btnSetReaderType;
-        private MrDatePicker dateTimePicker1;
-        private TextBox textBox5;
-        private Button btnGetTime;
-        private Button btnSetTime;
-        private StatusStrip statusStrip1;
-        private ComboBox comboBox1;
-        private Button btnSetRolePeriod;
-        private TextBox textBox4;
-        private Button btnGetLog;
-        private ComboBox comboBox9;
-        private Button btnOriontation;
-        private TextBox textBox7;
-        private TextBox textBox6;
-        private Label label14;
-        private Label label13;
-        private Label label8;
-        private Label label7;
-        private TextBox textBox8;
-        private ToolStripStatusLabel toolStripStatusLabel1;
-        private ToolStripStatusLabel toolStripLastError;
-        private TabPage tabPage3;
-        private Button button1;
-        private Button button2;
-        private PictureBox pictureBox1;
-        private TextBox textBox9;
-        private Label label15;
-        private Label label16;
-        private TextBox textBox10;
-        private Button button3;
-        private TabPage tabPage4;
-        private MaskedTextBox maskedTextBox1;
-        private TextBox textBox15;
-        private Label label21;
-        private TextBox textBox11;
-        private TextBox textBox12;
-        private TextBox textBox13;
-        private Label label17;
-        private Label label18;
-        private Label label19;
-        private Button button4;
-        private TextBox textBox16;
-        private Label label23;
-        private Label label22;
-        private ToolStripStatusLabel toolStripReaderState;
-        private TextBox textBox17;
-        private TextBox textBox14;
-        private Button btnBlackListRemove;
-        private Button btnBlackListAdd;
-        private Button btnClearBlackList;
-        private TextBox textBox18;
-        private Button button5;
-        private Button button6;
-        private Button btnWhiteListAddLoop;
-        private TextBox textBox19;
-        private Button btnWhiteListCount;
-        private TextBox textBox20;
-        private TextBox textBox21;
-        private Button btnWhiteListRemove;
-        private Button btnWhiteListAdd;
-        private Button btnLostListAddLoop;
-        private TextBox textBox22;
-        private Button btnLostListCount;
-        private TextBox textBox23;
-        private TextBox textBox24;
-        private Button btnLostListRemove;
-        private Button btnLostListAdd;
-        private Button button7;
-        private Button btnVisitorListAddLoop;
-        private TextBox textBox25;
-        private Button btnVisitorListCount;
-        private TextBox textBox26;
-        private TextBox textBox27;
-        private Button btnVisitorListRemove;
-        private Button btnVisitorListAdd;
-        private Button button8;
-        private TabPage tabPage5;
-        private Panel panel1;
-        private RadioButton radioButton19;
-        private Label label4;
-        private RadioButton radioButton15;
-        private RadioButton radioButton14;
-        private RadioButton radioButton13;
-        private RadioButton radioButton12;
-        private RadioButton radioButton11;
-        private RadioButton radioButton10;
-        private RadioButton radioButton9;
-        private RadioButton radioButton8;
-        private RadioButton radioButton7;
-        private RadioButton radioButton6;
-        private RadioButton radioButton5;
-        private RadioButton radioButton4;
-        private RadioButton radioButton3;
-        private RadioButton radioButton2;
-        private RadioButton radioButton1;
-        private Panel panel2;
-        private RadioButton radioButton20;
-        private TextBox txtSectorKey;
-        private RadioButton radioButton16;
-        private RadioButton radioButton17;
-        private RadioButton radioButton18;
-        private Label label6;
-        private Label label5;
-        private Button btnRemovePermissionType;
-        private TextBox textBox33;
-        private Button btnRemoveCardType;
-        private TextBox textBox30;
-        private TextBox textBox31;
-        private Button btnSetPermissionType;
-        private Label label25;
-        private Label label20;
-        private TextBox textBox32;
-        private Label label24;
-        private TextBox textBox28;
-        private TextBox textBox29;
-        private Button btnSetCardType;
-        private Panel panel3;
-        private Button btnClearCardType;
-        private Button btnClearPermissionType;
-        private TextBox textBox34;
-        private Button btnCardTypeCount;
-        private TextBox textBox35;
-        private Button btnPermissionTypeCount;
-        private Button btnCancelListAddLoop;
-        private TextBox textBox36;
-        private Button btnCancelListCount;
-        private TextBox textBox37;
-        private TextBox textBox38;
-        private Button btnCancelListRemove;
-        private Button btnCancelListAdd;
-        private Button btnClearCancelList;
-        private TextBox textBox40;
-        private Button btnWriteSectorKey;
-        private TextBox textBox39;
-        private Button btnWriteSectorInfo;
-        private TextBox textBox41;
-        private Label label26;
-        private Label label27;
-        private Label label28;
-        private Button button10;
-        private TextBox textBox42;
-        private Button button9;
-        private FolderBrowserDialog folderBrowserDialog1;
-        private Button button14;
-        private TextBox textBox45;
-        private Button button13;
-        private TextBox textBox44;
-        private Button button11;
-        private TextBox textBox43;
-        private Button button15;
-        private TextBox textBox46;
-        private TextBox txtKeyA;
-        private Button button16;
-        private Button button17;
-        private TextBox textBox48;
-        private Button button18;
-        private TextBox textBox49;
-        private Label label30;
-        private TextBox txtKeyB;
-        private Label label29;
-        private Button button19;
-        private RadioButton radioButton22;
-        private RadioButton radioButton21;
-        private Panel panel4;
-        private Button button20;
-        private TextBox textBox47;
-        private TextBox textBox50;
-        private Button button21;
-        private TextBox textBox51;
-        private Button button22;
-        private TextBox textBox52;
-        private Button button23;
-        private TextBox textBox53;
-        private TextBox textBox54;
-        private TextBox textBox55;
-        private Button button24;
-        private TextBox textBox56;
-        private ComboBox comboBox7;
-        private Button btnSetRoleState;
-        private ComboBox comboBox10;
-        private Button btnGetRoleState;
-        private System.Windows.Forms.MaskedTextBox txtTCPIP;
-        private TextBox textBox57;
-        private Button button25;
-        private Label label9;
-        private TextBox txtEndReaderId;
-        private TextBox txtStartReaderId;
-        private Button button26;
-        private TextBox textBox58;
-        private Button button27;
-        private TextBox textBox59;
-        private Button button28;
-        private Label label31;
-        private TextBox textBox60;
-        private Button button29;
-        ACS500 acs500;
-        bool IsRunning;
-        byte blockNo;
-        LoginType loginType;
+        private byte sectorNo = 1;
 
-        protected override void Dispose(bool disposing)
+        public frmTest()
         {
-            if (disposing && components != null)
+            InitializeComponent();
+            cboCommunication.SelectedIndex = 0;
+            CheckForIllegalCrossThreadCalls = false;
+           comboBox1.SelectedIndex=0;
+           comboBox3.SelectedIndex=0;
+           comboBox2.Text="115200";
+           comboBox9.SelectedIndex=0;
+           comboBox4.SelectedIndex=0;
+           comboBox5.SelectedIndex=0;
+           comboBox6.SelectedIndex=0;
+           comboBox8.SelectedIndex=0;
+           comboBox7.SelectedIndex = 0;
+        }
+
+        
+        private void cboCommunication_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cboCommunication.SelectedIndex == 1)
             {
-                components.Dispose();
+                pnlTCP.Bounds = pnlCom.Bounds;
+                pnlCom.Visible = false;
+                pnlTCP.Visible = true;
             }
-            base.Dispose(disposing);
+            else
+            {
+                pnlTCP.Bounds = pnlCom.Bounds;
+                pnlCom.Visible = true;
+                pnlTCP.Visible = false;
+
+            }
+        }
+
+        private void btnOpenPort_Click(object sender, EventArgs e)
+        {
+            if (acs500 != null)
+                return;
+            try
+            {
+                acs500 = new AppManager.AddIns.ACS500();
+                acs500.OnConnect += new AppManager.AddIns.ConnectionStateHandler(acs500_OnConnect);
+                acs500.OnDisconnect += new AppManager.AddIns.ConnectionStateHandler(acs500_OnDisconnect);
+                acs500.OnLogReceive += new AppManager.AddIns.LogReceiveHandler(acs500_OnLogReceive);
+                if (cboCommunication.SelectedIndex == 0)
+                {
+                    if (acs500.Connect("COM" + txtComPort.Text, Convert.ToInt32(comboBox2.Text)))
+                    {
+
+                        acs500.OnErrorMessage += new AppManager.AddIns.ErrorMessageHandler(acs500_OnErrorMessage);
+                        listBox1.Items.Insert(0,"COM" + txtComPort.Text + " is Opened "+DateTime.Now.ToString());
+                        btnOpenPort.Enabled = false;
+                        btnClosePort.Enabled = true;
+                        acs500.DeviceId = Convert.ToByte(textBox3.Text);
+                    }
+                    else
+                    {
+                        listBox1.Items.Insert(0,"COM" + txtComPort.Text + " isn't Opened " + DateTime.Now.ToString());
+                        acs500 = null;
+                    }
+                }
+                else
+                {
+                    if (acs500.Connect(System.Net.IPAddress.Parse(txtTCPIP.Text.Replace(" ", "")), Convert.ToInt32(txtTCPIPPort.Value)))
+                    {
+                        acs500.OnErrorMessage += new AppManager.AddIns.ErrorMessageHandler(acs500_OnErrorMessage);
+                        listBox1.Items.Insert(0,txtTCPIP.Text + " is Connected  " + DateTime.Now.ToString());
+                        btnOpenPort.Enabled = false;
+                        btnClosePort.Enabled = true;
+                        acs500.DeviceId = Convert.ToByte(textBox3.Text);
+                    }
+                    else
+                    {
+                        listBox1.Items.Insert(0,txtTCPIP.Text + " is not Connected  " + DateTime.Now.ToString());
+                        acs500 = null;
+                    }
+
+                }
+                if (acs500 != null)
+                {
+                    acs500.WriteReadCrypto =new AppManager.AddIns.Crypto.SimpleCrypto() ;
+                }
+            }
+            catch (Exception ex)
+            {
+                acs500.Dispose();
+                acs500 = null;
+                btnOpenPort.Enabled = true;
+                btnClosePort.Enabled = false;
+                toolStripLastError.Text = ex.Message;
+            }
+        }
+
+        bool acs500_OnLogReceive(AppManager.AddIns.IDevice device, byte deviceId, byte[] data, ref bool Remove)
+        {
+            Remove = true;
+            Invoke(new EventHandler(SetLogText), data, null);
+            return true;
+        }
+        void SetLogText(object o, EventArgs e)
+        {
+            listBox1.Items.Insert(0, "Log :" + ASCIIEncoding.ASCII.GetString((byte[])o));
+        }
+        void acs500_OnDisconnect(AppManager.AddIns.IDevice device, bool state)
+        {
+            toolStripReaderState.Text = "Disconnected";
+        }
+
+        void acs500_OnConnect(AppManager.AddIns.IDevice device, bool state)
+        {
+            toolStripReaderState.Text = "Connected";
+        }
+
+        void acs500_OnErrorMessage(AppManager.AddIns.IDevice device, int errorNo, string message)
+        {
+            toolStripLastError.Text = message;
+        }
+
+        private void btnClosePort_Click(object sender, EventArgs e)
+        {
+            if (acs500 != null)
+            {
+                IsRunning = false;
+                acs500.Dispose();
+                acs500 = null;
+                btnOpenPort.Enabled = true;
+                btnClosePort.Enabled = false;
+                this.listBox1.Items.Insert(0,"Disposed Reader "+DateTime.Now.ToString());
+                IsRunning = false;
+            }
+        }
+
+        private void btnCheck_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.CheckDevice(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Checked:True" + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0,  "Checked:False" + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnLoopCheck_Click(object sender, EventArgs e)
+        {
+            if (btnLoopCheck.Tag != null)
+            {
+                btnLoopCheck.BackColor = SystemColors.Control;
+                btnLoopCheck.Tag = null;
+            }
+            else
+            {
+                if (!IsRunning)
+                {
+                    btnLoopCheck.Tag = true;
+                    btnLoopCheck.BackColor = Color.Red;
+                    System.Threading.ThreadPool.QueueUserWorkItem(DoTask);
+                }
+                else
+                {
+                    btnLoopCheck.Tag = true;
+                    btnLoopCheck.BackColor = Color.Red;
+                }
+            }
+        }
+
+        private void btnSelecCard_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            string CardNumber =acs500.SelectCard(Convert.ToInt16(txtTimeOut.Text));
+            if (CardNumber==null || CardNumber =="")
+                this.listBox1.Items.Insert(0, acs500.LastError.Message + " " + DateTime.Now.ToString());
+            else
+            {
+                long number = long.Parse(CardNumber, System.Globalization.NumberStyles.HexNumber);
+                Clipboard.SetData(DataFormats.Text, number);
+                this.listBox1.Items.Insert(0, "Card Number:" + CardNumber + " " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnLoopSelectCard_Click(object sender, EventArgs e)
+        {
+            if (btnLoopSelectCard.Tag != null)
+            {
+                btnLoopSelectCard.BackColor = SystemColors.Control;
+                btnLoopSelectCard.Tag = null;
+            }
+            else
+            {
+                if (!IsRunning)
+                {
+                    btnLoopSelectCard.Tag = true;
+                    btnLoopSelectCard.BackColor = Color.Red;
+                    System.Threading.ThreadPool.QueueUserWorkItem(DoTask);
+                }
+                else
+                {
+                    btnLoopSelectCard.Tag = true;
+                    btnLoopSelectCard.BackColor = Color.Red;
+                }
+            }
+        }
+
+        private void btnRole_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetConfirmMessage("Confirm", Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Confirm:True " +DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Confirm:false Error:" + acs500.LastError.Message + " " +DateTime.Now.ToString());
+            }
+        }
+
+        private void btnLoopRole_Click(object sender, EventArgs e)
+        {
+            if (btnLoopRole.Tag != null)
+            {
+                btnLoopRole.BackColor = SystemColors.Control;
+                btnLoopRole.Tag = null;
+            }
+            else
+            {
+                if (!IsRunning)
+                {
+                    btnLoopRole.Tag = true;
+                    btnLoopRole.BackColor = Color.Red;
+                    System.Threading.ThreadPool.QueueUserWorkItem(DoTask);
+                }
+                else
+                {
+                    btnLoopRole.Tag = true;
+                    btnLoopRole.BackColor = Color.Red;
+                }
+            }
+        }
+
+        private void btnError_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetErrorMessage("Error", Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Error:True "  + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Error:false Error:" + acs500.LastError.Message + " " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnLoopError_Click(object sender, EventArgs e)
+        {
+            if (btnLoopError.Tag != null)
+            {
+                btnLoopError.BackColor = SystemColors.Control;
+                btnLoopError.Tag = null;
+            }
+            else
+            {
+                if (!IsRunning)
+                {
+                    btnLoopError.Tag = true;
+                    btnLoopError.BackColor = Color.Red;
+                    System.Threading.ThreadPool.QueueUserWorkItem(DoTask);
+                }
+                else
+                {
+                    btnLoopError.Tag = true;
+                    btnLoopError.BackColor = Color.Red;
+                }
+            }
+        }
+
+        private void button12_Click(object sender, EventArgs e)
+        {
+            listBox1.Items.Clear();
+        }
+
+        private void btnClearWhiteList_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.ClearWhiteList(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Clear White List:True " + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Clear White List:false Error:" + acs500.LastError.Message + " " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnClearBlackList_Click(object sender, EventArgs e)
+        {
+            if (acs500 == null) return;
+            if (acs500.ClearBlackList(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Clear Black List:True " + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Clear Black List:false Error:" + acs500.LastError.Message + " " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnClearLogs_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.RemoveAllLog(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Clear Logs List:True " + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Clear Logs List:false Error:" + acs500.LastError.Message + " " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnClearCardList_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.ClearCardList(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Clear Card List:True " + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Clear Card List:false  Error:" + acs500.LastError.Message + " " + DateTime.Now.ToString());
+            }
+        }
+
+        private void button7_Click(object sender, EventArgs e)
+        {
+            if (acs500 == null) return;
+            if (acs500.ClearLostList(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Clear Lost List:True " + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Clear Lost List:false Error:" + acs500.LastError.Message + " " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnClearCardType_Click(object sender, EventArgs e)
+        {
+            if (acs500 == null) return;
+            if ( acs500.ClearCardType(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Clear Card Type :True " + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Clear Card Type :False " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnClearPermissionType_Click(object sender, EventArgs e)
+        {
+            if (acs500 == null) return;
+            if ( acs500.ClearPermissionType(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Clear permission Type :True " + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Clear permission  Type :False " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnClearCancelList_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.ClearCancelList(Convert.ToInt16(txtTimeOut.Text)))
+            {
+                this.listBox1.Items.Insert(0, "Clear Cancel List:True " + DateTime.Now.ToString());
+            }
+            else
+            {
+                this.listBox1.Items.Insert(0, "Clear Cancel List:false Error:" + acs500.LastError.Message + " " + DateTime.Now.ToString());
+            }
+        }
+
+        private void btnSetCardNumber_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.AddCard(new string[] {textBox6.Text,textBox8.Text,textBox7.Text}, textBox1.Text, Convert.ToInt16(txtTimeOut.Text)))
+            {
+                textBox7.BackColor = textBox8.BackColor = textBox6.BackColor = textBox1.BackColor = Color.Cyan;
+            }
+            else
+            {
+                textBox7.BackColor = textBox8.BackColor = textBox6.BackColor = textBox1.BackColor = Color.Red;
+            }
+        }
+
+        private void btnRemoveCardNumber_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.RemoveCard(textBox2.Text, Convert.ToInt16(txtTimeOut.Text)))
+            {
+                textBox2.BackColor = Color.Cyan;
+            }
+            else
+            {
+                textBox2.BackColor = Color.Red;
+            }
+        }
+
+        private void btnSetTime_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetTime(dateTimePicker1.Value, Convert.ToInt16(txtTimeOut.Text)))
+            {
+                dateTimePicker1.BackColor = Color.Cyan;
+            }
+            else
+            {
+                dateTimePicker1.BackColor =Color.Red;
+            }
+        }
+
+        private void btnGetTime_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            DateTime time = new DateTime() ;
+            if (acs500.GetTime(ref time, Convert.ToInt16(txtTimeOut.Text)))
+            {
+                textBox5.Text = time.ToString("dd.MM.yyyy HH:mm:ss");
+                textBox5.BackColor = Color.Cyan;
+            }
+            else
+            {
+                textBox5.Text = acs500.LastError.Message;
+                textBox5.BackColor = Color.Red;
+            }
+        }
+
+        private void btnSetRolePeriod_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetRoleTime(Convert.ToByte(comboBox1.SelectedIndex), Convert.ToInt16(txtTimeOut.Text)))
+            {
+                comboBox1.BackColor = Color.Cyan;
+            }
+            else
+            {
+                comboBox1.BackColor = Color.Red;
+            }
+        }
+
+        private void btnSetReaderType_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetDeviceType((AppManager.AddIns.DeviceType)comboBox3.SelectedIndex, Convert.ToInt16(txtTimeOut.Text)))
+            {
+                comboBox3.BackColor = Color.Cyan;
+            }
+            else
+            {
+                comboBox3.BackColor = Color.Red;
+            }
+        }
+
+        private void btnOriontation_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetDeviceOriantation((AppManager.AddIns.DeviceOriantation)(comboBox9.SelectedIndex + 1), Convert.ToInt16(txtTimeOut.Text)))
+            {
+                comboBox9.BackColor = Color.Cyan;
+            }
+            else
+            {
+                comboBox9.BackColor = Color.Red;
+
+            }
+        }
+
+        private void btnSetWorkType_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetWorkType((AppManager.AddIns.DeviceWorkType)(comboBox4.SelectedIndex + 1), Convert.ToInt16(txtTimeOut.Text)))
+            {
+                comboBox4.BackColor = Color.Cyan;
+            }
+            else
+            {
+                comboBox4.BackColor = Color.Red;
+            }
+        }
+
+        private void btnSetMainReader_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetMainDevice(Convert.ToBoolean(comboBox5.SelectedIndex), Convert.ToInt16(txtTimeOut.Text)))
+            {
+                comboBox5.BackColor = Color.Cyan;
+            }
+            else
+            {
+                comboBox5.BackColor = Color.Red;
+            }
+        }
+
+        private void btnSetKeypad_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetKeypad(Convert.ToBoolean(comboBox6.SelectedIndex),Convert.ToInt16(txtTimeOut.Text)))
+            {
+                comboBox6.BackColor = Color.Cyan;
+            }
+            else
+            {
+                comboBox6.BackColor = Color.Red;
+
+            }
+        }
+
+        private void btnAntipassback_Click(object sender, EventArgs e)
+        {
+            toolStripLastError.Text = "";
+            if (acs500 == null) return;
+            if (acs500.SetAntipassback((AppManager.AddIns.Antipasspack)Convert.ToInt16(comboBox8.SelectedIndex), Convert.ToInt16(txtTimeOut.Text)))
+            {
+                comboBox8.BackColor = Color.Cyan;
+            }
+            else
+            {
+                comboBox8.BackColor = Color.Red;
+            }
+        }
+
+        private void DoTask(object o)
+        {
+            lock (this)
+            {
+                if (IsRunning) return;
+                IsRunning = true;
+            }
+            bool doAgain = true;
+            try
+            {
+                while (IsRunning)
+                {
+                    doAgain = false;
+                    if (btnLoopCheck.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnCheck_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLoopCheck.BackColor = SystemColors.Control;
+                    }
+                    if (btnLoopSelectCard.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnSelecCard_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLoopSelectCard.BackColor = SystemColors.Control;
+                    }
+                    if (btnLoopRole.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnRole_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLoopRole.BackColor = SystemColors.Control;
+                    }
+                    if (btnLoopError.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnError_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLoopError.BackColor = SystemColors.Control;
+                    }
+                    if (button6.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnBlackListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        button6.BackColor = SystemColors.Control;
+                    }
+                    if (btnWhiteListAddLoop.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnWhiteListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        btnWhiteListAddLoop.BackColor = SystemColors.Control;
+                    }
+                    if (btnLostListAddLoop.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnLostListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        btnLostListAddLoop.BackColor = SystemColors.Control;
+                    }
+                    if (btnVisitorListAddLoop.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnVisitorListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        btnVisitorListAddLoop.BackColor = SystemColors.Control;
+                    }
+                    if (btnCancelListAddLoop.Tag != null)
+                    {
+                        doAgain = true;
+                        Invoke(new EventHandler(btnCancelListAdd_Click), null, null);
+                    }
+                    else
+                    {
+                        btnCancelListAddLoop.BackColor = SystemColors.Control;
+                    }
+
+                    if (!doAgain)
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                toolStripLastError.Text = ex.GetBaseException().Message;
+            }
+            IsRunning = false;
+
+        }
+
+        private void button2_Click(object sender, EventArgs e)
+        {
+            OpenFileDialog dlogBitmap = new OpenFileDialog();
+            dlogBitmap.Filter = "Bitmap|*.bmp";
+            if (dlogBitmap.ShowDialog() == DialogResult.OK)
+            {
+                Image old = pictureBox1.Image;
+                pictureBox1.Image = Image.FromFile(dlogBitmap.FileName);
+                if (old != null) old.Dispose();
+            }
+
+
+        }
+
+        private void button1_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                if (pictureBox1.Image == null) return;
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                if (acs500.SetLogo(pictureBox1.Image as Bitmap, Convert.ToByte(textBox9.Text), Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    textBox9.BackColor = pictureBox1.BackColor = Color.Cyan;
+                }
+                else
+                {
+                    textBox9.BackColor = pictureBox1.BackColor = Color.Red;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+
+        }
+
+        private void label15_Click(object sender, EventArgs e)
+        {
+
+        }
+
+        private void button3_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                if (acs500.ShowLogo(Convert.ToByte(textBox10.Text), Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    textBox10.BackColor = Color.Cyan;
+                }
+                else
+                {
+                    textBox10.BackColor = Color.Red;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+        }
+
+        private void button4_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                TimeSpan timeBegin = new TimeSpan();
+                TimeSpan timeEnd = new TimeSpan();
+                string[] timeValues = maskedTextBox1.Text.Split("-".ToCharArray());
+                string[] timeText = timeValues[0].Split(":".ToCharArray());
+                timeBegin = new TimeSpan(Convert.ToByte(timeText[0]), Convert.ToByte(timeText[1]), 0);
+                timeText = timeValues[1].Split(":".ToCharArray());
+                timeEnd= new TimeSpan(Convert.ToByte(timeText[0]), Convert.ToByte(timeText[1]), 0);
+                if (acs500.AddTable(Convert.ToByte(textBox13.Text), timeBegin, timeEnd, Convert.ToByte(textBox12.Text), Convert.ToByte(textBox16.Text), Convert.ToByte(textBox11.Text), Convert.ToBoolean(Convert.ToByte(textBox15.Text)), Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    maskedTextBox1.BackColor = textBox12.BackColor = textBox16.BackColor = textBox11.BackColor = textBox15.BackColor = textBox13.BackColor = Color.Cyan;
+                }
+                else
+                {
+                    maskedTextBox1.BackColor = textBox12.BackColor = textBox16.BackColor = textBox11.BackColor = textBox15.BackColor = textBox13.BackColor = Color.Red;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+        }
+
+        private void btnBlackListAdd_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                if (acs500.AddBlackList(textBox17.Text, Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    textBox17.BackColor = Color.Cyan;
+                }
+                else
+                {
+                    textBox17.BackColor = Color.Red;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+        }
+
+        private void btnBlackListRemove_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                if (acs500.RemoveBlackList(textBox14.Text, Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    textBox14.BackColor = Color.Cyan;
+                }
+                else
+                {
+                    textBox14.BackColor = Color.Red;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+        }
+
+        private void button5_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                int count = 0;
+                if (acs500.GetBlackListCount(ref count, Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    textBox18.BackColor = Color.Cyan;
+                    textBox18.Text = count.ToString();
+                }
+                else
+                {
+                    textBox18.Text = "ERROR";
+                    textBox18.BackColor = Color.Red;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+        }
+
+        private void button6_Click(object sender, EventArgs e)
+        {
+            if (button6.Tag != null)
+            {
+                button6.BackColor = SystemColors.Control;
+                button6.Tag = null;
+            }
+            else
+            {
+                if (!IsRunning)
+                {
+                    button6.Tag = true;
+                    button6.BackColor = Color.Red;
+                    System.Threading.ThreadPool.QueueUserWorkItem(DoTask);
+                }
+                else
+                {
+                    button6.Tag = true;
+                    button6.BackColor = Color.Red;
+                }
+            }
+        }
+
+        private void btnWhiteListAdd_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                if (acs500.AddWhiteList(textBox20.Text, Convert.ToByte(textBox54.Text), Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    textBox20.BackColor = Color.Cyan;
+                    textBox54.BackColor = Color.Cyan;
+                }
+                else
+                {
+                    textBox54.BackColor = Color.Red;
+                    textBox20.BackColor = Color.Red;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+        }
+
+        private void btnWhiteListRemove_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                if (acs500.RemoveWhiteList(textBox21.Text, Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    textBox21.BackColor = Color.Cyan;
+                }
+                else
+                {
+                    textBox21.BackColor = Color.Red;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+        }
+
+        private void btnWhiteListCount_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                toolStripLastError.Text = "";
+                if (acs500 == null) return;
+                int count=0 ;
+                if (acs500.GetWhiteListCount( ref  count , Convert.ToInt16(txtTimeOut.Text)))
+                {
+                    textBox19.BackColor = Color.Cyan;
+                    textBox19.Text = count.ToString();
+                }
+                else
+                {
+                    textBox19.Text = "ERROR" ;
+                    textBox19.BackColor = Color.Red;
+                }
+             }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+            }
+
         }
     }
 }
