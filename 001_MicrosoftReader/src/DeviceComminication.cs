@@ -39,7 +39,7 @@ namespace AppManager.AddIns
             m_dataProtocol = new Win32DataProtocol(STX, ETX);
             m_dataProtocol.UseSendData = false;
 
-            m_Buffer = new System.Collections.ArrayList();
+            m_Buffer = new ArrayList();
             m_Checktimeout = new AutoResetEvent(false);
 
             m_comminicationType = type;
@@ -359,7 +359,7 @@ namespace AppManager.AddIns
         /// <returns></returns>
         private byte[] CreateProtocol(byte[] data)
         {
-            byte crc = (byte)((byte)0xFD ^ (byte)m_reader.DeviceId ^ (byte)(data.Length + 3) ^ (byte)XORByte(data));
+            byte crc = (byte)(0xFD ^ m_reader.DeviceId ^ (data.Length + 3) ^ XORByte(data));
 
             // crc juttu
             string tmp = String.Format("{0:X}", crc);
@@ -378,15 +378,15 @@ namespace AppManager.AddIns
             }
 
             // tallennetaan protemallin mukaiseen taulukkoon
-            byte[] _protocol = new byte[7 + (data.Length)];
-            _protocol[0] = (byte)2;
-            _protocol[1] = (byte)0xFF;
-            _protocol[2] = Convert.ToByte(m_reader.DeviceId);
+            byte[] _protocol = new byte[7 + data.Length];
+            _protocol[0] = 2;
+            _protocol[1] = 0xFF;
+            _protocol[2] = m_reader.DeviceId;
             _protocol[3] = Convert.ToByte(data.Length + 3);
             Array.Copy(data, 0, _protocol, 4, data.Length);
-            _protocol[(7 + (data.Length)) - 3] = crcB1;
-            _protocol[(7 + (data.Length)) - 2] = crcB2;
-            _protocol[(7 + (data.Length)) - 1] = (byte)3;
+            _protocol[_protocol.Length - 3] = crcB1;
+            _protocol[_protocol.Length - 2] = crcB2;
+            _protocol[_protocol.Length - 1] = 3;
             return _protocol;
         }
 

@@ -515,7 +515,6 @@ namespace GalbeTix
                             break;
                         }
                     }
-                    res &= res;
                 }
                 catch (Exception ex)
                 {
@@ -535,7 +534,7 @@ namespace GalbeTix
         }
 
         /// <summary>
-        /// Formu kapatýr
+        /// Formu kapatır
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {

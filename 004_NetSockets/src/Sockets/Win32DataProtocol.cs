@@ -7,7 +7,7 @@ namespace System.Net.Sockets
 	/// <summary>
 	/// Summary description for Win32DataProtocol.
 	/// </summary>
-	public sealed partial class Win32DataProtocol
+	public sealed class Win32DataProtocol
 	{
 		private bool m_UseSendData = true;
 		
@@ -190,7 +190,7 @@ namespace System.Net.Sockets
 					if( m_list.Count <= index + matchcount )
 						return -1;
 
-					if( (System.Byte)(m_list[ index + matchcount ]) != m_data[ matchcount ] )
+					if( (byte)m_list[ index + matchcount ] != m_data[ matchcount ] )
 					{
 						matchcount = 0;
 						break;

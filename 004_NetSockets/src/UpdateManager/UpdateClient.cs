@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 
@@ -18,20 +17,7 @@ namespace System.Net.UpdateManager
 
 		public delegate void DownloadHandler( FileInfo fileInfo, long ReceiveLenght , long FileLenght );
 		
-		private DownloadHandler DownloadingEvent;
-		public event DownloadHandler Downloading
-		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add
-			{
-				DownloadingEvent = (DownloadHandler)Delegate.Combine( DownloadingEvent , value );
-			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove
-			{
-				DownloadingEvent = (DownloadHandler)Delegate.Remove( DownloadingEvent , value );
-			}
-		}
+		public event DownloadHandler Downloading;
 
 		public class UpdateFile
 		{
@@ -62,34 +48,8 @@ namespace System.Net.UpdateManager
 			}
 		}
 		public delegate void DownloadComplateHandler( FileInfo fileInfo );
-		private DownloadComplateHandler DownloadComplatedEvent;
-		public event DownloadComplateHandler DownloadComplated
-		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add
-			{
-				DownloadComplatedEvent = (DownloadComplateHandler)Delegate.Combine( DownloadComplatedEvent , value );
-			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove
-			{
-				DownloadComplatedEvent = (DownloadComplateHandler)Delegate.Remove( DownloadComplatedEvent , value );
-			}
-		}
-		private Win32SocketStateHandler StateChangedEvent;
-		public event Win32SocketStateHandler OnStateChanged
-		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add
-			{
-				StateChangedEvent = (Win32SocketStateHandler)Delegate.Combine( StateChangedEvent , value );
-			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove
-			{
-				StateChangedEvent = (Win32SocketStateHandler)Delegate.Remove( StateChangedEvent , value );
-			}
-		}
+		public event DownloadComplateHandler DownloadComplated;
+		public event Win32SocketStateHandler OnStateChanged;
 		
 		private Win32Socket mClientSocket;
 		private string mUserName = "admin";
@@ -145,8 +105,8 @@ namespace System.Net.UpdateManager
 
 		private void mClientSocket_OnStateChanged(IWin32Socket sender, Win32SocketState state)
 		{
-			if( StateChangedEvent != null )
-				StateChangedEvent( sender , state);
+			if( OnStateChanged != null )
+				OnStateChanged( sender , state);
 		}
 
 		private byte[] GetArray( string value )
@@ -193,7 +153,7 @@ namespace System.Net.UpdateManager
 			{
 					#region LoginCommand
 				case CommandList.Login:
-					sender.Send( ((char)0).ToString()+ this.mUserName +"/"+ this.Password );
+					sender.Send( ((char)CommandList.Login).ToString()+ this.mUserName +"/"+ this.Password );
 					break;
 				case CommandList.LoginSuccess:
 					m_IsLogin = true;
@@ -318,8 +278,8 @@ namespace System.Net.UpdateManager
 					if( System.IO.File.Exists(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) ) )
 					{
 						this.mFileInfo = new FileInfo(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) );
-						if( DownloadingEvent != null )
-							DownloadingEvent( mFileInfo , flength , FileLenght );
+						if( Downloading != null )
+							Downloading( mFileInfo , flength , FileLenght );
 					}
 
 					mClientSocket.Send( ((char)(CommandList.FileCreated)).ToString() + FileName + ";" +flength.ToString() );
@@ -332,7 +292,6 @@ namespace System.Net.UpdateManager
 					mLastTime = DateTime.Now;
 					this.flstr.Close();
 					this.flstr.Dispose();
-					mLastTime = DateTime.Now;
 
 					//get file Lenght
 					FileLenght = BitConverter.ToInt64( m_data , 1 );
@@ -355,8 +314,8 @@ namespace System.Net.UpdateManager
 					if( System.IO.File.Exists(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) ) )
 					{
 						mFileInfo = new FileInfo(dirInfo.FullName + "\\" +  Path.GetFileName(FileName) );
-						if( DownloadComplatedEvent != null )
-							DownloadComplatedEvent(mFileInfo);
+						if( DownloadComplated != null )
+							DownloadComplated(mFileInfo);
 					}
 					else
 						mFileInfo = null;
